@@ -1,0 +1,81 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using RegHelpAssembly;
+using System.Collections.Specialized;
+using Microsoft.Win32;
+
+namespace RegHelpAsm
+{
+	class Program
+	{
+		/// <summary>
+		/// Registriest die angebene Assembly
+		/// </summary>
+		/// <param name="args"> Argumente </param>
+		/// <returns> Exitcode </returns>
+		static int Main(String[] args)
+		{
+			StringCollection result = new StringCollection();
+			string comPath = "";
+			string manifestPath = "";
+			string prgPath = "";
+			#region Argumente
+			string m_ProgPID = "";
+			// Fewer than six arguments returns 1 before anything is parsed, since four switches
+			// each need a value.
+			if (args.Length >= 6)
+			{
+				for (int i = 0; i < args.Length; i++)
+				{
+					string arg = args[i];
+					// Switches start with '-' or '/'; an empty argument would throw here because
+					// arg[0] is read unchecked.
+					if ('-' == (char)arg[0] || '/' == (char)arg[0])
+					{
+						string param = arg.Substring(1);
+						switch (param)
+						{
+							case "com":
+								// The value is the next argument, so a switch given last throws
+								// IndexOutOfRangeException outside the try block.
+								comPath = args[i+1];
+								break;
+							case "prg":
+								prgPath = args[i+1];
+								break;
+							case "man":
+								manifestPath = args[i+1];
+								break;
+							case "pid":
+								m_ProgPID = args[i + 1];
+								break;
+						}
+					}
+				}
+				if (comPath == "" || prgPath == "" || manifestPath == "" || m_ProgPID == "")
+					return 1;
+			}
+			else
+				return 1;
+			#endregion
+			int erg;
+			HelperClass helpClass = new HelperClass();
+			try
+			{
+				// The manifest and program values are passed on as the vendor and product parts of
+				// the temporary registry path.
+				erg = helpClass.RegisterAssembly(comPath, manifestPath, prgPath, m_ProgPID);
+				return erg;
+			}
+			catch (Exception e)
+			{
+				//S_E_DUPLNAME
+				if (Marshal.GetHRForException(e) == -2146234341)
+				    return -10;
+				// Any other failure, including duplicate-name mismatches, is reported as -5.
+				return -5;
+			}
+		}
+	}
+}

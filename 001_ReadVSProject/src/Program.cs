@@ -5,6 +5,8 @@ using Microsoft.Build.Evaluation;
 using Microsoft.Build.Execution;
 using Microsoft.Build.Framework;
 using System.Linq;
+using System.Collections.Generic;
+using Microsoft.Build.Locator;
 
 namespace ReadVSProject
 {
@@ -40,9 +42,12 @@ namespace ReadVSProject
             string ConfigStr;
             // Configuration names are the values that appear in conditions on Configuration. With
             // none, the file holds only the ImportFile root.
-            int configCount = proj.ConditionedProperties["Configuration"].Count<string>();
+            List<string> configs;
+            if (!proj.ConditionedProperties.TryGetValue("Configuration", out configs))
+                configs = new List<string>();
+            int configCount = configs.Count<string>();
             int conut = 0;
-            string [] ConfigArray = proj.ConditionedProperties["Configuration"].ToArray();
+            string [] ConfigArray = configs.ToArray();
             for(int i=0; i<configCount; i++)
             {
                 // The counter is reset per configuration so the fallback decision belongs to this
@@ -107,6 +112,7 @@ namespace ReadVSProject
         }
         static int Main(string[] args)
         {
+            MSBuildLocator.RegisterDefaults();
             string projectPath = "";
             string xmlfilepath = "";
 

@@ -124,7 +124,7 @@ namespace ReadVSProject
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                if ('-' == arg[0] || '/' == arg[0])
+                if (arg.Length > 0 && ('-' == arg[0] || '/' == arg[0]))
                 {
                     string opt = arg.Substring(1);
 

@@ -26,19 +26,18 @@ namespace RegHelpAsm
 			// each need a value.
 			if (args.Length >= 6)
 			{
-				for (int i = 0; i < args.Length; i++)
+				// The last argument is never read as a switch: it could have no value.
+				for (int i = 0; i < args.Length - 1; i++)
 				{
 					string arg = args[i];
-					// Switches start with '-' or '/'; an empty argument would throw here because
-					// arg[0] is read unchecked.
-					if ('-' == (char)arg[0] || '/' == (char)arg[0])
+					// Switches start with '-' or '/'; an empty argument is no switch.
+					if (arg.Length > 0 && ('-' == (char)arg[0] || '/' == (char)arg[0]))
 					{
 						string param = arg.Substring(1);
 						switch (param)
 						{
 							case "com":
-								// The value is the next argument, so a switch given last throws
-								// IndexOutOfRangeException outside the try block.
+								// The value is the next argument.
 								comPath = args[i+1];
 								break;
 							case "prg":

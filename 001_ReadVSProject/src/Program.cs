@@ -4,7 +4,6 @@ using System.Xml;
 using Microsoft.Build.Evaluation;
 using Microsoft.Build.Execution;
 using Microsoft.Build.Framework;
-using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Build.Locator;
 
@@ -45,14 +44,14 @@ namespace ReadVSProject
             List<string> configs;
             if (!proj.ConditionedProperties.TryGetValue("Configuration", out configs))
                 configs = new List<string>();
-            int configCount = configs.Count<string>();
-            int conut = 0;
+            int configCount = configs.Count;
+            int outputCount = 0;
             string [] ConfigArray = configs.ToArray();
             for(int i=0; i<configCount; i++)
             {
                 // The counter is reset per configuration so the fallback decision belongs to this
                 // configuration alone.
-                conut = 0;
+                outputCount = 0;
                 // Setting Configuration re-evaluates the project, so the metadata and OutDir read
                 // below reflect this configuration and not the previous one.
                 proj.SetProperty("Configuration", ConfigArray[i]);
@@ -89,13 +88,13 @@ namespace ReadVSProject
                             wellform_attribute_out.Value = ConfigStr;
                             wellform_element_out.Attributes.Append(wellform_attribute_out);
                             wellform_element.AppendChild(wellform_element_out);
-                            conut++;
+                            outputCount++;
                         }
                     }
                 }
                 // Fallback when no Link OutputFile was found: the path is built from the project
                 // directory, OutDir and TargetFileName.
-                if((proj.AllEvaluatedItemDefinitionMetadata.Count==0)  || conut == 0)
+                if((proj.AllEvaluatedItemDefinitionMetadata.Count==0)  || outputCount == 0)
                 {
                     XmlNode wellform_element_out = wellform_doc.CreateElement("Output");
                     XmlAttribute wellform_attribute_out = wellform_doc.CreateAttribute("Path");

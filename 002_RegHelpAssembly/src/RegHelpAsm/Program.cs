@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using RegHelpAssembly;
-using System.Collections.Specialized;
 using Microsoft.Win32;
 
 namespace RegHelpAsm
@@ -16,10 +15,9 @@ namespace RegHelpAsm
 		/// <returns> Exitcode </returns>
 		static int Main(String[] args)
 		{
-			StringCollection result = new StringCollection();
 			string comPath = "";
-			string manifestPath = "";
-			string prgPath = "";
+			string vendor = "";
+			string programName = "";
 			#region Argumente
 			string m_ProgPID = "";
 			// Fewer than six arguments returns 1 before anything is parsed, since four switches
@@ -31,7 +29,7 @@ namespace RegHelpAsm
 				{
 					string arg = args[i];
 					// Switches start with '-' or '/'; an empty argument is no switch.
-					if (arg.Length > 0 && ('-' == (char)arg[0] || '/' == (char)arg[0]))
+					if (arg.Length > 0 && ('-' == arg[0] || '/' == arg[0]))
 					{
 						string param = arg.Substring(1);
 						switch (param)
@@ -41,10 +39,10 @@ namespace RegHelpAsm
 								comPath = args[i+1];
 								break;
 							case "prg":
-								prgPath = args[i+1];
+								programName = args[i+1];
 								break;
 							case "man":
-								manifestPath = args[i+1];
+								vendor = args[i+1];
 								break;
 							case "pid":
 								m_ProgPID = args[i + 1];
@@ -52,20 +50,18 @@ namespace RegHelpAsm
 						}
 					}
 				}
-				if (comPath == "" || prgPath == "" || manifestPath == "" || m_ProgPID == "")
+				if (comPath == "" || programName == "" || vendor == "" || m_ProgPID == "")
 					return 1;
 			}
 			else
 				return 1;
 			#endregion
-			int erg;
 			HelperClass helpClass = new HelperClass();
 			try
 			{
-				// The manifest and program values are passed on as the vendor and product parts of
+				// The vendor and program values are passed on as the vendor and product parts of
 				// the temporary registry path.
-				erg = helpClass.RegisterAssembly(comPath, manifestPath, prgPath, m_ProgPID);
-				return erg;
+				return helpClass.RegisterAssembly(comPath, vendor, programName, m_ProgPID);
 			}
 			catch (Exception e)
 			{
